@@ -2,6 +2,7 @@ using System;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
+using System.Security.Principal;
 using Microsoft.Win32.SafeHandles;
 
 namespace FendaLor
@@ -66,6 +67,21 @@ namespace FendaLor
 
         [DllImport("advapi32.dll", SetLastError = true)]
         public static extern bool DeleteService(IntPtr service);
+
+        [DllImport("user32.dll")]
+        public static extern IntPtr GetShellWindow();
+
+        [DllImport("user32.dll", SetLastError = true)]
+        public static extern uint GetWindowThreadProcessId(IntPtr window, out uint processId);
+
+        [DllImport("kernel32.dll", SetLastError = true)]
+        public static extern IntPtr OpenProcess(uint access, bool inherit, uint processId);
+
+        [DllImport("advapi32.dll", SetLastError = true)]
+        public static extern bool OpenProcessToken(IntPtr process, uint access, out IntPtr token);
+
+        [DllImport("kernel32.dll", SetLastError = true)]
+        public static extern bool CloseHandle(IntPtr handle);
 
         /// <summary>
         /// Opens the manager and the service with query-only rights, and closes both handles on
@@ -282,5 +298,44 @@ namespace FendaLor
             }
         }
         public void Dispose() { handle.Dispose(); }
+    }
+
+    public static class DesktopIdentity
+    {
+        /// <summary>
+        /// Returns the user SID of the process that owns the desktop's shell window, so an
+        /// elevated caller running under another account still learns the interactive user.
+        /// Both handles are closed on every path.
+        /// </summary>
+        public static string Capture()
+        {
+            IntPtr shell = Native.GetShellWindow();
+            if (shell == IntPtr.Zero)
+                throw new Fault("DESKTOP_SHELL_MISSING", "No interactive desktop shell is running.");
+            uint processId;
+            if (Native.GetWindowThreadProcessId(shell, out processId) == 0)
+                throw new Win32Exception(Marshal.GetLastWin32Error());
+            // 0x1000 is limited query information for the process, 0x0008 is query for its token.
+            IntPtr process = Native.OpenProcess(0x1000, false, processId);
+            if (process == IntPtr.Zero) throw new Win32Exception(Marshal.GetLastWin32Error());
+            try
+            {
+                IntPtr token;
+                if (!Native.OpenProcessToken(process, 0x0008, out token))
+                    throw new Win32Exception(Marshal.GetLastWin32Error());
+                try
+                {
+                    using (var identity = new WindowsIdentity(token))
+                    {
+                        string sid = identity.User.Value;
+                        if (!Security.IsUserSid(sid))
+                            throw new Fault("DESKTOP_USER_INVALID", "The desktop does not belong to an enrollable user.");
+                        return sid;
+                    }
+                }
+                finally { Native.CloseHandle(token); }
+            }
+            finally { Native.CloseHandle(process); }
+        }
     }
 }

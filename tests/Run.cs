@@ -1,0 +1,41 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+
+namespace FendaLor.Tests
+{
+    /// <summary>
+    /// Starts a program with standard input, output and error redirected; a .exe runs under mono
+    /// where not on Windows.
+    /// </summary>
+    public static class Run
+    {
+        public static string Output, Error;
+
+        public static int Process(string file, string arguments, string input, IDictionary<string, string> environment = null)
+        {
+            bool mono = file.EndsWith(".exe") && Environment.OSVersion.Platform == PlatformID.Unix;
+            var info = new ProcessStartInfo(mono ? "mono" : file, mono ? "\"" + file + "\" " + arguments : arguments)
+            {
+                UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true
+            };
+            if (environment != null) foreach (var pair in environment) info.EnvironmentVariables[pair.Key] = pair.Value;
+            using (var process = System.Diagnostics.Process.Start(info))
+            {
+                var error = process.StandardError.ReadToEndAsync();
+                if (input != null) process.StandardInput.WriteLine(input);
+                process.StandardInput.Close();
+                Output = process.StandardOutput.ReadToEnd();
+                Error = error.Result;
+                process.WaitForExit();
+                return process.ExitCode;
+            }
+        }
+
+        public static string Built(string name)
+        {
+            return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name);
+        }
+    }
+}
