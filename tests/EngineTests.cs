@@ -40,6 +40,7 @@ namespace FendaLor.Tests
         private readonly RecordingBackend backend = new RecordingBackend();
         private readonly List<string> log = new List<string>();
         private readonly Engine engine;
+        private readonly Profile connected = Protocol.Parse(ProtocolTests.Connect("192.0.2.1")).Config;
 
         public EngineTests()
         {
@@ -78,7 +79,7 @@ namespace FendaLor.Tests
             Assert.Equal(false, result["connected"]);
             Assert.Equal(true, result["allowLocalNetwork"]);
 
-            engine.Recover(Protocol.Parse(ProtocolTests.Connect("192.0.2.1")).Config, null, false);
+            engine.Recover(connected, null, false);
             result = Execute("setProtection", protection);
             Assert.Equal(new[] { "Apply 192.0.2.1 False True", "Save 192.0.2.1 False False", "Health 192.0.2.1" }, Calls());
             Assert.Equal(true, result["connected"]);
@@ -87,7 +88,7 @@ namespace FendaLor.Tests
         [Fact]
         public void GetHealthMeasuresTheConnectedProfile()
         {
-            engine.Recover(Protocol.Parse(ProtocolTests.Connect("192.0.2.1")).Config, new Protection { KillSwitch = true }, false);
+            engine.Recover(connected, new Protection { KillSwitch = true }, false);
             var result = Execute("getHealth");
             Assert.Equal(new[] { "Health 192.0.2.1" }, Calls());
             Assert.Equal(true, result["killSwitch"]);
@@ -97,7 +98,7 @@ namespace FendaLor.Tests
         [Fact]
         public void DisconnectSavesPendingFirstAndFinishesEmpty()
         {
-            engine.Recover(Protocol.Parse(ProtocolTests.Connect("192.0.2.1")).Config, new Protection(), false);
+            engine.Recover(connected, new Protection(), false);
             var result = Execute("disconnect");
             Assert.Equal(new[] { "Save - - True", "Remove", "Clear", "Save - - False", "Health -" }, Calls());
             Assert.Equal(false, result["connected"]);
@@ -107,7 +108,7 @@ namespace FendaLor.Tests
         [Fact]
         public void FailedDisconnectStaysPendingUntilRefreshFinishesIt()
         {
-            engine.Recover(Protocol.Parse(ProtocolTests.Connect("192.0.2.1")).Config, new Protection(), false);
+            engine.Recover(connected, new Protection(), false);
             backend.Failing = "Remove";
             Assert.Throws<IOException>(() => Execute("disconnect"));
             Assert.Equal(new[] { "Save - - True", "Remove" }, Calls());
@@ -127,7 +128,7 @@ namespace FendaLor.Tests
             Assert.True(engine.Refresh(true));
             Assert.Empty(Calls());
 
-            engine.Recover(Protocol.Parse(ProtocolTests.Connect("192.0.2.1")).Config, new Protection { KillSwitch = true }, false);
+            engine.Recover(connected, new Protection { KillSwitch = true }, false);
             Assert.True(engine.Refresh(false));
             Assert.Empty(Calls());
             Assert.True(engine.Refresh(true));

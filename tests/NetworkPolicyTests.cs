@@ -34,7 +34,7 @@ namespace FendaLor.Tests
             Directory.Delete(root, true);
         }
 
-        private int Policy(string operation, string input)
+        private Run Policy(string operation, string input)
         {
             return Run.Process("pwsh", "-NoProfile -NonInteractive -File \"" + Run.Built("NetworkPolicy.ps1") + "\" -Operation " + operation, input, environment);
         }
@@ -58,18 +58,18 @@ namespace FendaLor.Tests
             string before = Firewall();
             string input = "{\"endpoint\":\"192.0.2.1\",\"endpointPort\":51820,\"dns\":[\"192.0.2.53\"],\"killSwitch\":true,\"allowLocalNetwork\":true}";
 
-            Assert.NotEqual(0, Policy("Apply", input));
+            Assert.NotEqual(0, Policy("Apply", input).Exit);
             Assert.Equal(before, Firewall());
 
             Directory.CreateDirectory(Path.GetDirectoryName(plan));
-            Assert.Equal(0, Policy("Apply", input));
+            Assert.Equal(0, Policy("Apply", input).Exit);
             Assert.Equal("Domain=Block Public=Block | Other:Inbound,Allow,,,, FENDALOR-Tunnel:Outbound,Allow,fendalor,,, " +
                 "FENDALOR-Endpoint:Outbound,Allow,,UDP,192.0.2.1,51820 FENDALOR-LocalNetwork:Outbound,Allow,,,LocalSubnet,", Firewall());
 
-            Assert.Equal(0, Policy("Apply", input.Replace("\"allowLocalNetwork\":true", "\"allowLocalNetwork\":false")));
+            Assert.Equal(0, Policy("Apply", input.Replace("\"allowLocalNetwork\":true", "\"allowLocalNetwork\":false")).Exit);
             Assert.EndsWith("FENDALOR-Endpoint:Outbound,Allow,,UDP,192.0.2.1,51820", Firewall());
 
-            Assert.Equal(0, Policy("Clear", "{\"endpoint\":null,\"endpointPort\":0,\"dns\":[],\"killSwitch\":false,\"allowLocalNetwork\":false}"));
+            Assert.Equal(0, Policy("Clear", "{\"endpoint\":null,\"endpointPort\":0,\"dns\":[],\"killSwitch\":false,\"allowLocalNetwork\":false}").Exit);
             Assert.Equal(before, Firewall());
             Assert.False(File.Exists(plan));
         }
@@ -79,10 +79,12 @@ namespace FendaLor.Tests
         {
             File.WriteAllText(state, "{\"routes\":[{\"DestinationPrefix\":\"192.0.2.53/32\",\"InterfaceAlias\":\"fendalor\"}," +
                 "{\"DestinationPrefix\":\"2001:db8::53/128\",\"InterfaceAlias\":\"fendalor\"},{\"DestinationPrefix\":\"192.0.2.54/32\",\"InterfaceAlias\":\"Ethernet\"}]}");
-            Assert.Equal(0, Policy("Health", "{\"dns\":[\"192.0.2.53\",\"2001:db8::53\"]}"));
-            Assert.Equal("{\"routeReady\":true}", Run.Output.Trim());
-            Assert.Equal(0, Policy("Health", "{\"dns\":[\"192.0.2.53\",\"192.0.2.54\"]}"));
-            Assert.Equal("{\"routeReady\":false}", Run.Output.Trim());
+            Run ready = Policy("Health", "{\"dns\":[\"192.0.2.53\",\"2001:db8::53\"]}");
+            Assert.Equal(0, ready.Exit);
+            Assert.Equal("{\"routeReady\":true}", ready.Output.Trim());
+            Run missing = Policy("Health", "{\"dns\":[\"192.0.2.53\",\"192.0.2.54\"]}");
+            Assert.Equal(0, missing.Exit);
+            Assert.Equal("{\"routeReady\":false}", missing.Output.Trim());
         }
     }
 }

@@ -6,14 +6,15 @@ using System.IO;
 namespace FendaLor.Tests
 {
     /// <summary>
-    /// Starts a program with standard input, output and error redirected; a .exe runs under mono
-    /// where not on Windows.
+    /// One finished run of a program with standard input, output and error redirected; a .exe
+    /// runs under mono where not on Windows.
     /// </summary>
-    public static class Run
+    public sealed class Run
     {
-        public static string Output, Error;
+        public int Exit;
+        public string Output, Error;
 
-        public static int Process(string file, string arguments, string input, IDictionary<string, string> environment = null)
+        public static Run Process(string file, string arguments, string input, IDictionary<string, string> environment = null)
         {
             bool mono = file.EndsWith(".exe") && Environment.OSVersion.Platform == PlatformID.Unix;
             var info = new ProcessStartInfo(mono ? "mono" : file, mono ? "\"" + file + "\" " + arguments : arguments)
@@ -26,10 +27,10 @@ namespace FendaLor.Tests
                 var error = process.StandardError.ReadToEndAsync();
                 if (input != null) process.StandardInput.WriteLine(input);
                 process.StandardInput.Close();
-                Output = process.StandardOutput.ReadToEnd();
-                Error = error.Result;
+                var run = new Run { Output = process.StandardOutput.ReadToEnd(), Error = error.Result };
                 process.WaitForExit();
-                return process.ExitCode;
+                run.Exit = process.ExitCode;
+                return run;
             }
         }
 
