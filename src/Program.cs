@@ -102,7 +102,7 @@ namespace FendaLor
 
         public VpnService()
         {
-            ServiceName = "ZendaZa";
+            ServiceName = Security.ServiceName;
             CanStop = true;
             CanShutdown = true;
             AutoLog = false;
@@ -118,12 +118,12 @@ namespace FendaLor
             string enrollment = Security.Enrollment();
             var backend = new WindowsBackend();
             engine = new Engine(backend, null);
-            transport = new Transport(enrollment, engine, "ZendaZa.v1", false);
+            transport = new Transport(enrollment, engine, Security.PipeName, false);
             // If anything fails after the main transport is built, both transports are disposed so
             // no pipe stays held while the start error is rethrown.
             try
             {
-                healthTransport = new Transport(enrollment, engine, "ZendaZa.v1.Health", true);
+                healthTransport = new Transport(enrollment, engine, Security.HealthPipeName, true);
                 backend.Load(engine);
                 transport.Start();
                 healthTransport.Start();
