@@ -264,10 +264,9 @@ namespace FendaLor
 
         public static string Reply(string id, object result, Fault fault)
         {
-            var serializer = Json();
             // codeql[cs/web/xss] Serializes typed protocol objects as JSON named-pipe/process output, never HTML.
-            return serializer.Serialize(fault == null
-                ? (object)new Dictionary<string, object> { { "version", 1 }, { "id", id }, { "ok", true }, { "result", result } }
+            return Json().Serialize(fault == null
+                ? new Dictionary<string, object> { { "version", 1 }, { "id", id }, { "ok", true }, { "result", result } }
                 : new Dictionary<string, object> { { "version", 1 }, { "id", id }, { "ok", false },
                     { "error", new Dictionary<string, object> { { "code", fault.Code }, { "message", fault.Message } } } });
         }
