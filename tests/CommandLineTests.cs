@@ -25,7 +25,7 @@ namespace FendaLor.Tests
         [Fact]
         public void ClientWithoutServiceAnswersUnavailableWithTheId()
         {
-            string id = "0f8fad5b-d9cb-469f-a165-70867728950e";
+            string id = ProtocolTests.Id;
             var run = Run.Process(Exe, "--client", "{\"version\":1,\"id\":\"" + id + "\",\"command\":\"getHealth\"}");
             Assert.Equal(1, run.Exit);
             Assert.StartsWith("{\"version\":1,\"id\":\"" + id + "\",\"ok\":false,\"error\":{\"code\":\"SERVICE_UNAVAILABLE\"", run.Output);
